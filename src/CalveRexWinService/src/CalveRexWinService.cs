@@ -42,6 +42,11 @@ namespace CalveRex
 				components.Dispose();
 		}
 
+		static void Main()
+		{
+			ServiceBase.Run(new CalveRexWinService());
+		}
+
 		protected override void OnStart(string[] args)
 		{
 			licenseServer.StartServer();

@@ -1,8 +1,15 @@
 using System;
 using System.Threading;
+using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
 using Microsoft.Win32;
+
+enum PASSFAIL
+{
+	PASS,
+	FAIL
+}
 
 public class LicenseServer : IDisposable
 {
@@ -28,11 +35,20 @@ public class LicenseServer : IDisposable
 	{
 		_exitFlag = false;
 		_isDongle = false;
+		_port = 5093;
 	} 
 	
 	private void _doWork()
 	{
 		
+	}
+
+	public void StartServer()
+	{
+		_server = new TcpListener(IPAddress.Any, _port);
+		_server.Start();
+		_serverThread = new Thread(new ThreadStart(_doWork));
+		_serverThread.Start();
 	}
 
 	public void StopServer()
