@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Net;
 using System.Net.Sockets;
@@ -36,11 +37,73 @@ public class LicenseServer : IDisposable
 		_exitFlag = false;
 		_isDongle = false;
 		_port = 5093;
+		_licenseServed = new int[256];
+		_licenseFailed = new int[256];
 	} 
 	
-	private void _doWork()
+	private unsafe void _doWork()
 	{
-		
+		while( !_exitFlag )
+		{
+			if( !_server.Pending() )
+			{
+				Thread.Sleep(50);
+				continue;
+			}
+
+			try
+			{
+				using( TcpClient client = _server.AcceptTcpClient() )
+				{
+					NetworkStream stream = client.GetStream();
+					byte[] request = new byte[1];
+					PASSFAIL result;
+
+					_clientIPAddr = BitConverter.ToUInt32( ((IPEndPoint)client.Client.RemoteEndPoint).Address.GetAddressBytes(), 0 );
+					stream.ReadTimeout = 1000;
+					_sendResponse = stream.Read(request, 0, 1) == 1;
+
+					if( _sendResponse )
+					{
+						int product = request[0];
+						BinaryWriter writer = new BinaryWriter(stream);
+
+						fixed( uint *idA = &_machineIdA, idB = &_machineIdB )
+						{
+							result = GetMachineId(idA, idB);
+						}
+
+						writer.Write((byte)result);
+
+						if( result == PASSFAIL.PASS )
+						{
+							writer.Write(_machineIdA);
+							writer.Write(_machineIdB);
+							++_licenseServed[product];
+						}
+						else
+						{
+							++_licenseFailed[product];
+							++_licenseFailedNoLicense;
+						}
+						writer.Flush();
+
+						_logFile.WriteEntry( String.Format("Northwind Tools product {0} license {1} for {2}: {3} served, {4} refused",
+							product, result == PASSFAIL.PASS ? "served" : "refused", new IPAddress(_clientIPAddr),
+							_licenseServed[product], _licenseFailed[product]),
+							result == PASSFAIL.PASS ? EventLogEntryType.Information : EventLogEntryType.Warning );
+					}
+				}
+			}
+			// the client sent nothing or dropped its connection: go on with the next client
+			catch( IOException )
+			{
+			}
+			catch( SocketException )
+			{
+			}
+		}
+		_server.Stop();
 	}
 
 	public void StartServer()
