@@ -86,7 +86,6 @@ public class LicenseServer : IDisposable
 							++_licenseFailed[product];
 							++_licenseFailedNoLicense;
 						}
-						writer.Flush();
 
 						_logFile.WriteEntry( String.Format("Northwind Tools product {0} license {1} for {2}: {3} served, {4} refused",
 							product, result == PASSFAIL.PASS ? "served" : "refused", new IPAddress(_clientIPAddr),
