@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.ServiceProcess;
 
 namespace CalveRex
@@ -68,7 +67,7 @@ namespace CalveRex
 			this.ServiceName = "CalveRexWinService";
 		}
 
-		protected override void Dispose( [MarshalAs(UnmanagedType.U1)] bool disposing )
+		protected override void Dispose( bool disposing )
 		{
 			if( disposing )
 			{

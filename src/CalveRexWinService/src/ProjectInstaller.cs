@@ -1,6 +1,5 @@
 using System.Configuration.Install;
 using System.ComponentModel;
-using System.Runtime.InteropServices;
 using System.ServiceProcess;
 
 namespace CalveRex
@@ -60,7 +59,7 @@ namespace CalveRex
 			this.Installers.AddRange( new Installer[] { serviceProcessInstaller1, serviceInstaller1 } );
 		}
 
-		protected override void Dispose( [MarshalAs(UnmanagedType.U1)] bool disposing )
+		protected override void Dispose( bool disposing )
 		{
 			if( disposing )
 			{
