@@ -109,7 +109,7 @@ public class LicenseServer : IDisposable
 	{
 		_server = new TcpListener(IPAddress.Any, _port);
 		_server.Start();
-		_serverThread = new Thread(new ThreadStart(_doWork));
+		_serverThread = new Thread(_doWork);
 		_serverThread.Start();
 	}
 
